@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using openvpnlb;
 using Xunit;
 
@@ -66,4 +67,54 @@ namespace ALLALIX.Tests
         }
     }
 
+    public class VPNHelperDialTests : InTempFolder
+    {
+        /// <summary>
+        /// Waits, at most ten seconds, until the condition holds.
+        /// </summary>
+        internal static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        [Fact]
+        public void DialCheckAndHangUpAnEntryWhoseNameAndLoginHoldSpacesAndQuotes()
+        {
+            string name = "my \"office\" vpn";
+            VPNHelper vpn = new VPNHelper("127.0.0.1", name, "user \"a\"", "pass \"word\"");
+            vpn.CreateOrUpdateVPN();
+            Assert.False(vpn.IsConnected(name));
+
+            vpn.TryConnectVPN();
+            Assert.True(WaitFor(() => vpn.IsConnected(name)));
+            Assert.True(vpn.IsConnected00(name));
+
+            vpn.TryDisConnectVPN();
+            Assert.False(vpn.IsConnected(name));
+            Assert.False(vpn.IsConnected00(name));
+        }
+
+        [Fact]
+        public void DialingANameThatIsNotInThePhoneBookLeavesItNotConnected()
+        {
+            VPNHelper vpn = new VPNHelper();
+            vpn.TryConnectVPN("missing", "user", "password");
+            Thread.Sleep(1000);
+            Assert.False(vpn.IsConnected("missing"));
+        }
+
+        [Fact]
+        public void OpenvpnStatusAsksTheNetworkAdaptersNotThePhoneBook()
+        {
+            VPNHelper vpn = new VPNHelper("127.0.0.1", "openvpn_status", "user", "password");
+            vpn.CreateOrUpdateVPN();
+            vpn.TryConnectVPN();
+            Assert.True(WaitFor(() => vpn.IsConnected00("openvpn_status")));
+            Assert.False(vpn.IsConnected("openvpn_status"));
+        }
+    }
 }
