@@ -33,7 +33,7 @@ namespace ALLALIX.Tests
 
             Run("create office 127.0.0.1");
             Run("connect office");
-            Assert.True(VPNHelperDialTests.WaitFor(() => Run("status office").StartsWith("True")));
+            Assert.True(WaitFor(() => Run("status office").StartsWith("True")));
         }
 
         [Fact]
@@ -62,7 +62,7 @@ namespace ALLALIX.Tests
         {
             File.Copy("/bin/sleep", name);
             Process process = Process.Start(Path.GetFullPath(name), "60");
-            Assert.True(VPNHelperDialTests.WaitFor(() => Process.GetProcessesByName(name).Length > 0));
+            Assert.True(WaitFor(() => Process.GetProcessesByName(name).Length > 0));
             return process;
         }
     }

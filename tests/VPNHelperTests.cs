@@ -20,6 +20,18 @@ namespace ALLALIX.Tests
         }
 
         /// <summary>
+        /// Waits, at most ten seconds, until the condition holds.
+        /// </summary>
+        protected static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
+        /// <summary>
         /// The fields of an entry in rasphone.pbk, joined by "|"; null when it has no section.
         /// </summary>
         protected static string Entry(string name)
@@ -69,18 +81,6 @@ namespace ALLALIX.Tests
 
     public class VPNHelperDialTests : InTempFolder
     {
-        /// <summary>
-        /// Waits, at most ten seconds, until the condition holds.
-        /// </summary>
-        internal static bool WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return condition();
-        }
-
         [Fact]
         public void DialCheckAndHangUpAnEntryWhoseNameAndLoginHoldSpacesAndQuotes()
         {
