@@ -29,6 +29,8 @@ namespace ALLALIX.Tests
         {
             Assert.Equal(Environment.NewLine, Run("user"));
             Assert.Equal("True" + Environment.NewLine, Run("save alice secret"));
+            Assert.DoesNotContain("secret", File.ReadAllText("openvpn/Configr.db"));
+            Assert.Equal("secret", ConfigStore.Get_PassWord_Config());
             Assert.Equal("alice" + Environment.NewLine, Run("user"));
 
             Run("create office 127.0.0.1");

@@ -9,6 +9,7 @@ using System.Security.Authentication;//加上这个 具有SslProtocols.Tls12这�
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Net.Sockets;
+using System.Text;
 
 namespace ALLALIX
 {
@@ -52,7 +53,9 @@ namespace ALLALIX
                         // writes.
                         if (enumerator.Key.ToString().Equals("PassWorld", StringComparison.OrdinalIgnoreCase))
                         {
-                            pass = enumerator.Value.ToString();
+                            // The password is saved encrypted for the current user; a file saved before that
+                            // holds it as plain text.
+                            pass = enumerator.Value is byte[] ? Encoding.UTF8.GetString(ProtectedData.Unprotect((byte[])enumerator.Value, null, DataProtectionScope.CurrentUser)) : enumerator.Value.ToString();
                         }
                     }
                 }
@@ -77,7 +80,7 @@ namespace ALLALIX
                 using (ResourceWriter resourceWriter2 = new ResourceWriter("openvpn/Configr.db"))
                 {
                     resourceWriter2.AddResource("UserId", UserId);
-                    resourceWriter2.AddResource("PassWorld", PassWorld);
+                    resourceWriter2.AddResource("PassWorld", ProtectedData.Protect(Encoding.UTF8.GetBytes(PassWorld), null, DataProtectionScope.CurrentUser));
                     resourceWriter2.Generate();
                 }
                 // Returns false on any I/O failure instead of throwing.

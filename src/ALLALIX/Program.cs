@@ -25,7 +25,7 @@ namespace ALLALIX
                 Linechannel line = new Linechannel();
                 line.ChannelName = args[1];
                 line.ChannelType = args.Length > 3 ? args[3] : "pptp";
-                vpn.CreateOrUpdateVPN(line.ChannelName, args[2], line.ChannelType);
+                Console.WriteLine(vpn.CreateOrUpdateVPN(line.ChannelName, args[2], line.ChannelType));
             }
             else if (command == "connect" && args.Length > 1)
             {

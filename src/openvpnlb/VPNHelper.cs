@@ -65,9 +65,9 @@ namespace openvpnlb
         /// <summary>
         /// 建立pptp连接虚拟专用网，
         /// </summary>
-        public void CreateOrUpdateVPN()
+        public bool CreateOrUpdateVPN()
         {
-            this.CreateOrUpdateVPN(this.VPNName, this.IPToPing, "pptp");
+            return this.CreateOrUpdateVPN(this.VPNName, this.IPToPing, "pptp");
         }
 
         /// <summary>
@@ -76,9 +76,9 @@ namespace openvpnlb
         /// <param name="updateVPNname">VPN名称</param>
         /// <param name="updateVPNip">VPN的IP地址</param>
         /// <param name="connType">VPN连接类型</param>
-        public void CreateOrUpdateVPN(string updateVPNname, string updateVPNip, string connType = "pptp")
+        public bool CreateOrUpdateVPN(string updateVPNname, string updateVPNip, string connType = "pptp")
         {
-            // Every failure is swallowed, so a caller cannot tell whether the entry was created.
+            // Returns false on any failure instead of throwing.
             try
             {
                 RasEntry rasEntry;
@@ -117,10 +117,11 @@ namespace openvpnlb
                 // through rasdial.exe.
                 vpnConnection.EntryName = updateVPNname;
                 vpnConnection.PhoneBookPath = RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.AllUsers);
-
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }
 
@@ -302,7 +303,7 @@ namespace openvpnlb
             string result = pro.StandardOutput.ReadToEnd();
             pro.Close();
             //匹配进程是否打开，如果名称包含传入vpnName，那么isConneted将会是true
-            isConneted = new Regex(VpnName, RegexOptions.Multiline).IsMatch(result) ? true : false;
+            isConneted = new Regex(Regex.Escape(VpnName), RegexOptions.Multiline).IsMatch(result) ? true : false;
             return isConneted;
         }
         #endregion
@@ -312,20 +313,13 @@ namespace openvpnlb
         public void DisConnectOPENVPN()
         {
 
-            int i = 0;
             foreach (Process p in Process.GetProcesses("."))
             {
                 // Matches any process whose name starts with obfsproxy, but only a process named
                 // exactly openvpn.
                 if (p.ProcessName.StartsWith("obfsproxy") || p.ProcessName == "openvpn")
                 {
-                    p.Kill(); i++;
-                }
-                // Stops after two processes have been killed, so a third matching process is left
-                // running.
-                if (i == 2)
-                {
-                    break;
+                    p.Kill();
                 }
             }
         }
