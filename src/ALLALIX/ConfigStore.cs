@@ -22,9 +22,9 @@ namespace ALLALIX
             {
                 // The file path is relative, so it resolves against the process's current working
                 // directory.
-                using (ResourceReader resourceReader2 = new ResourceReader("openvpn/Configr.db"))
+                using (ResourceReader resourceReader = new ResourceReader("openvpn/Configr.db"))
                 {
-                    IDictionaryEnumerator enumerator = resourceReader2.GetEnumerator();
+                    IDictionaryEnumerator enumerator = resourceReader.GetEnumerator();
                     while (enumerator.MoveNext())
                     {
                         // If the key appears more than once, the last value read wins.
@@ -44,9 +44,9 @@ namespace ALLALIX
             string pass = "";
             try
             {
-                using (ResourceReader resourceReader2 = new ResourceReader("openvpn/Configr.db"))
+                using (ResourceReader resourceReader = new ResourceReader("openvpn/Configr.db"))
                 {
-                    IDictionaryEnumerator enumerator = resourceReader2.GetEnumerator();
+                    IDictionaryEnumerator enumerator = resourceReader.GetEnumerator();
                     while (enumerator.MoveNext())
                     {
                         // The key is spelled "PassWorld" and must match what Set_UserInfo_Config
@@ -77,11 +77,11 @@ namespace ALLALIX
                 }
                 // The whole file is rewritten on each call, so the user id and password are always
                 // saved together.
-                using (ResourceWriter resourceWriter2 = new ResourceWriter("openvpn/Configr.db"))
+                using (ResourceWriter resourceWriter = new ResourceWriter("openvpn/Configr.db"))
                 {
-                    resourceWriter2.AddResource("UserId", UserId);
-                    resourceWriter2.AddResource("PassWorld", ProtectedData.Protect(Encoding.UTF8.GetBytes(PassWorld), null, DataProtectionScope.CurrentUser));
-                    resourceWriter2.Generate();
+                    resourceWriter.AddResource("UserId", UserId);
+                    resourceWriter.AddResource("PassWorld", ProtectedData.Protect(Encoding.UTF8.GetBytes(PassWorld), null, DataProtectionScope.CurrentUser));
+                    resourceWriter.Generate();
                 }
                 // Returns false on any I/O failure instead of throwing.
                 return true;
