@@ -255,7 +255,7 @@ namespace openvpnlb
                 {
                     // The entry counts as connected only once it has an IP projection, not merely
                     // when it is listed as active.
-                    if (vpn.EntryName == VpnName && (RasIPInfo)vpn.GetProjectionInfo(RasProjectionType.IP) != null)
+                    if (vpn.EntryName == VpnName && vpn.GetProjectionInfo(RasProjectionType.IP) != null)
                     {
                         isConnect = true;
                         break;

@@ -182,10 +182,6 @@ namespace DotRas
         public string PhoneBookPath { get; set; }
     }
 
-    public class RasIPInfo
-    {
-    }
-
     public class RasConnection
     {
         public string EntryName { get; private set; }
@@ -202,7 +198,7 @@ namespace DotRas
 
         public object GetProjectionInfo(RasProjectionType projectionType)
         {
-            return new RasIPInfo();
+            return new object();
         }
     }
 }
