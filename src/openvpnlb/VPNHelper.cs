@@ -303,7 +303,7 @@ namespace openvpnlb
             string result = pro.StandardOutput.ReadToEnd();
             pro.Close();
             //匹配进程是否打开，如果名称包含传入vpnName，那么isConneted将会是true
-            isConneted = new Regex(Regex.Escape(VpnName), RegexOptions.Multiline).IsMatch(result) ? true : false;
+            isConneted = new Regex(Regex.Escape(VpnName), RegexOptions.Multiline).IsMatch(result);
             return isConneted;
         }
         #endregion
