@@ -291,7 +291,7 @@ namespace openvpnlb
         {
             bool isConneted;
             Process pro = new Process();
-            pro.StartInfo.FileName = "cmd.exe ";
+            pro.StartInfo.FileName = "cmd.exe";
             pro.StartInfo.UseShellExecute = false;
             pro.StartInfo.RedirectStandardInput = true;
             pro.StartInfo.RedirectStandardOutput = true;
