@@ -83,8 +83,6 @@ namespace openvpnlb
             {
                 RasEntry rasEntry;
 
-                RasDialer vpnConnection = new RasDialer();
-
                 RasPhoneBook phoneLib = new RasPhoneBook();
 
                 phoneLib.Open();
@@ -113,10 +111,6 @@ namespace openvpnlb
                     //添加RAS实体到RAS电话本中
                     phoneLib.Entries.Add(rasEntry);
                 }
-                // These dialer settings are never used to dial; the connection is made later
-                // through rasdial.exe.
-                vpnConnection.EntryName = updateVPNname;
-                vpnConnection.PhoneBookPath = RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.AllUsers);
                 return true;
             }
             catch (Exception)
@@ -223,7 +217,6 @@ namespace openvpnlb
         {
             try
             {
-                RasDialer vpnConnection = new RasDialer();
                 RasPhoneBook phoneLib = new RasPhoneBook();
                 phoneLib.Open();
 

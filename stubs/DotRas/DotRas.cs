@@ -175,13 +175,6 @@ namespace DotRas
         }
     }
 
-    public class RasDialer
-    {
-        public string EntryName { get; set; }
-
-        public string PhoneBookPath { get; set; }
-    }
-
     public class RasConnection
     {
         public string EntryName { get; private set; }
